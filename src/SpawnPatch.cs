@@ -1,0 +1,20 @@
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+
+namespace RepoEnemyWatch
+{
+    [HarmonyPatch(typeof(EnemyParent), "SpawnRPC")]
+    internal static class SpawnPatch
+    {
+        private static void Postfix(EnemyParent __instance, PhotonMessageInfo __0)
+        {
+            if (!SemiFunc.MasterOnlyRPC(__0)) return;
+            Plugin.RememberLiveBudget(__instance);
+            var eh = Plugin.Health(__instance);
+            // A respawn clears that instance's earlier death mark, so the enemy is no longer shown
+            // dead.
+            if (eh) Plugin.Deaths.Remove(eh.GetInstanceID());
+        }
+    }
+}
