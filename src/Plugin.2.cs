@@ -562,7 +562,7 @@ namespace RepoEnemyWatch
 
         private void OnGUI()
         {
-            if (!show.Value || error != null || !InMission()) return;
+            if (!show.Value || error == null && !InMission()) return;
             // Styles are built lazily here because GUI.skin is only usable inside OnGUI.
             if (label == null)
             {
@@ -572,6 +572,8 @@ namespace RepoEnemyWatch
                 clockFont = Font.CreateDynamicFontFromOSFont(new[] { "Bahnschrift", "Consolas", "Arial" }, 20);
                 clockLabel = new GUIStyle(label) { font = clockFont, fontStyle = FontStyle.Bold, fontSize = 20, alignment = TextAnchor.MiddleCenter };
             }
+            // In the error state only the error text is drawn.
+            if (error != null) { GUI.Label(new Rect(10f, 10f, Screen.width - 20f, 28f), error, label); return; }
             // Scales against a 900 px reference height, clamped to 0.65–1.6. Example: 1080 px
             // gives 1.2, so layout is done in units of screen size divided by scale.
             var scale = Mathf.Clamp(Screen.height / 900f, 0.65f, 1.6f);
