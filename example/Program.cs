@@ -45,15 +45,18 @@ internal static class Program
         Screen.height = 1080;
         var room = new Room();
         var host = Host.Load(room, 1);
-        var client = Host.Load(room, 2);
         Host.LoadLevel("Level - Manor");
         Host.AddEnemy("Headman", false, 50f);
         Host.AddEnemy("Reaper", true, 45f, 3f);
         Host.AddEnemy("Clown", false, 130f);
+        // The game marks it dead; only the host reads that, so the client learns it from the host.
+        Host.AddEnemy("Peeper", true, 80f).Enemy.Health.dead = true;
+        Host.Run(4f);
+        var client = Host.Load(room, 2);
         Host.Run(0.2f);
-        PrintBoth("after 0.2 s, before the client has subscribed", host, client);
-        Host.Run(5f);
-        PrintBoth("after 5 s", host, client);
+        PrintBoth("the client joined at 4 s; 0.2 s later, before the host's first snapshot", host, client);
+        Host.Run(3.5f);
+        PrintBoth("3.5 s later: the client follows the host", host, client);
         host.Unload();
         client.Unload();
     }

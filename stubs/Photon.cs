@@ -54,7 +54,7 @@ namespace Photon.Realtime
     {
         private readonly Dictionary<int, LoadBalancingClient> clients = new Dictionary<int, LoadBalancingClient>();
 
-        public Player MasterClient { get; set; }
+        public Player MasterClient { get; private set; }
 
         /// <summary>The host's part: the client's player enters; the first one in is the master.</summary>
         public void Join(LoadBalancingClient client)

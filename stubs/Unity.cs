@@ -224,8 +224,8 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = new Texture2D { name = "white" };
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
     public enum TextClipping { Overflow, Clip }
 
     public sealed class GUIStyle
