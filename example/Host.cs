@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using Photon.Pun;
 using Photon.Realtime;
-using RepoEnemyWatch;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
