@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Configuration;
-using UnityEngine;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
 
 namespace RepoEnemyWatch
 {

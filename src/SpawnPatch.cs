@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Photon.Pun;
-using UnityEngine;
 
 namespace RepoEnemyWatch
 {
