@@ -11,7 +11,7 @@ namespace RepoEnemyWatch
         internal static object[] Encode(
             string nonce, string scene, double sentAt, double elapsed, float rate)
         {
-            return new object[] { "local.repo.enemywatch/timers/2", "levelclock",
+            return new object[] { TimerProtocol.Magic, "levelclock",
                 nonce, scene, sentAt, elapsed, rate };
         }
 
@@ -24,7 +24,7 @@ namespace RepoEnemyWatch
             var a = payload as object[];
             // Unlike snapshots, this also rejects a master number of 0 or below.
             if (master <= 0 || sender != master || a == null || a.Length != 7
-                || !Equals(a[0], "local.repo.enemywatch/timers/2")
+                || !Equals(a[0], TimerProtocol.Magic)
                 || !Equals(a[1], "levelclock")
                 || !Equals(a[2], nonce) || !Equals(a[3], scene)
                 || !(a[4] is double) || !(a[5] is double) || !(a[6] is float))
@@ -36,7 +36,7 @@ namespace RepoEnemyWatch
             // Uses the same freshness window as snapshots. Elapsed is capped at 2678400 s, which
             // is 31 days.
             return Finite(now) && Finite(sentAt) && sentAt >= lastSentAt
-                && now - sentAt <= 4.0 && sentAt - now <= 1.0
+                && now - sentAt <= TimerProtocol.Expiry && sentAt - now <= 1.0
                 && Finite(elapsed) && elapsed >= 0.0 && elapsed <= 2678400.0
                 && !float.IsNaN(rate) && !float.IsInfinity(rate)
                 && rate >= 0f && rate <= 100f;

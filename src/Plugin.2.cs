@@ -61,7 +61,7 @@ namespace RepoEnemyWatch
             // sends every 0.5 s, so several sends can be missed.
             return !SemiFunc.IsMasterClientOrSingleplayer() && PhotonNetwork.InRoom && ReferenceEquals(syncRoom, PhotonNetwork.CurrentRoom)
                    && PhotonNetwork.MasterClient != null && PhotonNetwork.MasterClient.ActorNumber == syncMaster && HasMod(PhotonNetwork.MasterClient)
-                   && PhotonNetwork.Time - levelClockSentAt <= 4.0;
+                   && PhotonNetwork.Time - levelClockSentAt <= TimerProtocol.Expiry;
         }
 
         /// <summary>
@@ -130,19 +130,19 @@ namespace RepoEnemyWatch
             // Resending every 2 s re-registers after the host clears its subscribers on a scene
             // change or reset.
             helloAt = Time.unscaledTime + 2f;
-            PhotonNetwork.RaiseEvent(173,
-                new object[] { "local.repo.enemywatch/timers/2", "subscribe", nonce, SceneKey() },
+            PhotonNetwork.RaiseEvent(TimerProtocol.EventCode,
+                new object[] { TimerProtocol.Magic, "subscribe", nonce, SceneKey() },
                 new RaiseEventOptions { TargetActors = new[] { masterClient } }, SendOptions.SendReliable);
         }
 
         private void ReceiveEvent(EventData evt)
         {
             // Anything arriving outside a mission is ignored, including subscribes.
-            if (evt.Code != 173 || !PhotonNetwork.InRoom || !InMission()) return;
+            if (evt.Code != TimerProtocol.EventCode || !PhotonNetwork.InRoom || !InMission()) return;
             try
             {
                 var data = evt.CustomData as object[];
-                if (data == null || data.Length < 2 || !Equals(data[0], "local.repo.enemywatch/timers/2")) return;
+                if (data == null || data.Length < 2 || !Equals(data[0], TimerProtocol.Magic)) return;
                 // The host only accepts subscribes: 4 elements, a 32-char nonce, the host's own
                 // scene, and a sender with the add-on. Keying by actor means a repeat replaces the
                 // stored nonce.
@@ -209,10 +209,10 @@ namespace RepoEnemyWatch
                 {
                     var player = PhotonNetwork.CurrentRoom.GetPlayer(pair.Key);
                     if (player == null || !HasMod(player)) { stale.Add(pair.Key); continue; }
-                    PhotonNetwork.RaiseEvent(173,
+                    PhotonNetwork.RaiseEvent(TimerProtocol.EventCode,
                         TimerProtocol.Encode(pair.Value, SceneKey(), PhotonNetwork.Time, Time.timeScale, samples.ToArray()),
                         new RaiseEventOptions { TargetActors = new[] { pair.Key } }, SendOptions.SendReliable);
-                    PhotonNetwork.RaiseEvent(173,
+                    PhotonNetwork.RaiseEvent(TimerProtocol.EventCode,
                         LevelClockProtocol.Encode(pair.Value, SceneKey(), PhotonNetwork.Time, levelClock.Elapsed, Time.timeScale),
                         new RaiseEventOptions { TargetActors = new[] { pair.Key } }, SendOptions.SendReliable);
                 }
@@ -260,7 +260,7 @@ namespace RepoEnemyWatch
             var master = PhotonNetwork.MasterClient == null ? 0 : PhotonNetwork.MasterClient.ActorNumber;
             // A client needs an unchanged master with the add-on, a snapshot under 4 s old, and a
             // sample for this view id.
-            if (master != syncMaster || !HasMod(PhotonNetwork.MasterClient) || PhotonNetwork.Time - remoteSentAt > 4.0 || !remote.TryGetValue(row.ViewId, out var sample)) return;
+            if (master != syncMaster || !HasMod(PhotonNetwork.MasterClient) || PhotonNetwork.Time - remoteSentAt > TimerProtocol.Expiry || !remote.TryGetValue(row.ViewId, out var sample)) return;
             // A sample whose spawn state disagrees with the local scan is ignored for this row.
             if (row.Spawned != sample.Spawned) return;
             // Death is sticky: either side reporting it marks the row dead.
@@ -287,7 +287,7 @@ namespace RepoEnemyWatch
             if (SemiFunc.IsMasterClientOrSingleplayer()) return true;
             return PhotonNetwork.InRoom && ReferenceEquals(syncRoom, PhotonNetwork.CurrentRoom) && PhotonNetwork.MasterClient != null
                    && PhotonNetwork.MasterClient.ActorNumber == syncMaster && HasMod(PhotonNetwork.MasterClient)
-                   && PhotonNetwork.Time - row.SampleAt <= 4.0;
+                   && PhotonNetwork.Time - row.SampleAt <= TimerProtocol.Expiry;
         }
 
         private static void BarState(Row row, out float active, out float pause, out bool close, out float elapsed)

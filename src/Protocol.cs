@@ -30,8 +30,7 @@ namespace RepoEnemyWatch
     internal static class TimerProtocol
     {
         /// <summary>
-        /// LevelClockProtocol repeats this literal instead of referencing it, so the two must be
-        /// kept equal.
+        /// Opens every message of this protocol: snapshots, level clocks and subscribes.
         /// </summary>
         internal const string Magic = "local.repo.enemywatch/timers/2";
         internal const byte EventCode = 0xAD;
