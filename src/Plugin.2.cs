@@ -151,7 +151,7 @@ namespace RepoEnemyWatch
                     var player = PhotonNetwork.CurrentRoom.GetPlayer(evt.Sender);
                     if (data.Length == 4 && Equals(data[1], "subscribe")
                         && data[2] is string value && value.Length == 32 && Equals(data[3], SceneKey()) && HasMod(player))
-                        subscribers[evt.Sender] = (string)data[2];
+                        subscribers[evt.Sender] = value;
                     return;
                 }
 
@@ -378,9 +378,9 @@ namespace RepoEnemyWatch
         private int page;
         private GUIStyle label;
         private GUIStyle aliveStatusLabel;
-        private UnityEngine.Font displayFont;
+        private Font displayFont;
         private GUIStyle clockLabel;
-        private UnityEngine.Font clockFont;
+        private Font clockFont;
         private string error;
         private bool reportedError;
 
@@ -490,8 +490,7 @@ namespace RepoEnemyWatch
                 var id = parent.GetInstanceID();
                 seen.Add(id);
                 if (!rows.TryGetValue(id, out var row)) { row = new Row { Parent = parent }; rows.Add(id, row); }
-                var spawned = (bool)Read(parent, "Spawned");
-                row.Spawned = spawned;
+                row.Spawned = (bool)Read(parent, "Spawned");
                 row.Name = Read(parent, "enemyName") as string;
                 // The clone suffix is stripped from the object name used as a fallback.
                 if (string.IsNullOrEmpty(row.Name)) row.Name = parent.name.Replace("(Clone)", "");
@@ -541,8 +540,7 @@ namespace RepoEnemyWatch
         {
             // Rounded up, so 0.2 s shows 00:01. Minutes are not capped: 3725 s shows 62:05.
             var value = Mathf.CeilToInt(Mathf.Max(0f, seconds));
-            var minutes = value / 60;
-            return minutes.ToString("00") + ":" + (value % 60).ToString("00");
+            return (value / 60).ToString("00") + ":" + (value % 60).ToString("00");
         }
 
         private static bool InMission()

@@ -243,12 +243,11 @@ namespace RepoEnemyWatch
             if (string.IsNullOrEmpty(typeName) || !typeName.StartsWith("Enemy", StringComparison.Ordinal)
                 || typeName.Length <= 5) return false;
             string suffix = typeName.Substring(5);
-            string mapped = GetDisplayName(suffix);
             // The key is not lowercased; the alias set ignores case. "(Clone)" is not stripped, so
             // "EnemyHunter(Clone)" is rejected while "EnemyHunter" maps through huntsman.
             string key = suffix.Replace("_", "").Replace(" ", "");
             if (!BehaviourAliases.Contains(key)) return false;
-            display = mapped;
+            display = GetDisplayName(suffix);
             return true;
         }
     }
