@@ -21,18 +21,18 @@ namespace RepoEnemyWatch
         {
             sentAt = elapsed = 0.0;
             rate = 0f;
-            var a = payload as object[];
+            var message = payload as object[];
             // Unlike snapshots, this also rejects a master number of 0 or below.
-            if (master <= 0 || sender != master || a == null || a.Length != 7
-                || !Equals(a[0], TimerProtocol.Magic)
-                || !Equals(a[1], "levelclock")
-                || !Equals(a[2], nonce) || !Equals(a[3], scene)
-                || !(a[4] is double) || !(a[5] is double) || !(a[6] is float))
+            if (master <= 0 || sender != master || message == null || message.Length != 7
+                || !Equals(message[0], TimerProtocol.Magic)
+                || !Equals(message[1], "levelclock")
+                || !Equals(message[2], nonce) || !Equals(message[3], scene)
+                || !(message[4] is double) || !(message[5] is double) || !(message[6] is float))
                 return false;
 
-            sentAt = (double)a[4];
-            elapsed = (double)a[5];
-            rate = (float)a[6];
+            sentAt = (double)message[4];
+            elapsed = (double)message[5];
+            rate = (float)message[6];
             // Uses the same freshness window as snapshots. Elapsed is capped at 2678400 s, which
             // is 31 days.
             return Finite(now) && Finite(sentAt) && sentAt >= lastSentAt

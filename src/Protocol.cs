@@ -68,15 +68,15 @@ namespace RepoEnemyWatch
             sentAt = 0;
             rate = 0;
             samples = null;
-            var a = payload as object[];
+            var message = payload as object[];
             // The sender must be the master, and magic, kind, nonce and scene must match exactly.
             // sentAt must be a boxed double and rate a boxed float, or the message is dropped.
-            if (sender != master || a == null || a.Length != 7 || !(a[0] is string) || (string)a[0] != Magic
-                || !Equals(a[1], "snapshot") || !Equals(a[2], nonce) || !Equals(a[3], scene)
-                || !(a[4] is double) || !(a[5] is float))
+            if (sender != master || message == null || message.Length != 7 || !(message[0] is string) || (string)message[0] != Magic
+                || !Equals(message[1], "snapshot") || !Equals(message[2], nonce) || !Equals(message[3], scene)
+                || !(message[4] is double) || !(message[5] is float))
                 return false;
-            sentAt = (double)a[4];
-            rate = (float)a[5];
+            sentAt = (double)message[4];
+            rate = (float)message[5];
             // A sentAt equal to the last accepted one passes, but an older one is dropped. A
             // timestamp up to 1 s in the future is tolerated.
             if (double.IsNaN(sentAt) || double.IsInfinity(sentAt) || sentAt < lastSentAt
@@ -84,7 +84,7 @@ namespace RepoEnemyWatch
                 || float.IsNaN(rate) || rate < 0 || rate > 100)
                 return false;
 
-            var rows = a[6] as object[];
+            var rows = message[6] as object[];
             // More than 512 rows rejects the whole message. An empty row array is accepted.
             if (rows == null || rows.Length > 512)
                 return false;

@@ -10,10 +10,10 @@ namespace RepoEnemyWatch
         {
             if (!SemiFunc.MasterOnlyRPC(__0)) return;
             Plugin.RememberLiveBudget(__instance);
-            var eh = Plugin.Health(__instance);
+            var health = Plugin.Health(__instance);
             // A respawn clears that instance's earlier death mark, so the enemy is no longer shown
             // dead.
-            if (eh) Plugin.Deaths.Remove(eh.GetInstanceID());
+            if (health) Plugin.Deaths.Remove(health.GetInstanceID());
         }
     }
 }
