@@ -133,9 +133,9 @@ namespace BepInEx.Configuration
         public ConfigFile(string path)
         {
             this.path = path;
-            if (!System.IO.File.Exists(path)) return;
+            if (!File.Exists(path)) return;
             string section = "";
-            foreach (var raw in System.IO.File.ReadAllLines(path))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
@@ -193,7 +193,7 @@ namespace BepInEx.Configuration
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllLines(path, lines);
+            File.WriteAllLines(path, lines);
         }
     }
 }
